@@ -35,7 +35,6 @@ namespace MediaSpaceServer
         protected Host(int port)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             Thread accepter = new Thread(new ThreadStart(Accept));
             accepter.IsBackground = true;
