@@ -67,13 +67,13 @@ namespace MEdiaSpaceCore
         {
             get
             {//: sd["settings/" + key]
-                if (sd.Contains("settings/" + key))
-                    return sd["settings/" + key];
+                if (sd.Contains("/settings/" + key))
+                    return sd["/settings/" + key];
                 return null;
             }
             set
             {//: sd["settings/" + key] = value
-                sd.Add("settings/" + key, value);
+                sd.Add("/settings/" + key, value);
             }
         } //object this[string key]
         public Control SynchRoot { get { return synchroot; } } // Access to the synch root

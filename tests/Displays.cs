@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
 using GroupLab.Networking;
@@ -35,6 +36,10 @@ namespace MEdiaSpaceCore.Tests
 
         protected Control synchroot = new Control();
         protected TestDisplay office, home;
+        protected List<string> log = new List<string>(); // What the displays raised
+
+        protected void Log(string line) { lock (log) log.Add(line); }
+        protected bool Logged(string line) { lock (log) return log.Contains(line); }
 
         public Displays()
         {
@@ -50,7 +55,7 @@ namespace MEdiaSpaceCore.Tests
             return display;
         }
 
-        // Pumps the synch root's messages until done, within a bound
+        // Pumps the synch root's messages until done, within a bound, and once more after
         public static bool WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 1000 && !done(); i++)
@@ -58,6 +63,7 @@ namespace MEdiaSpaceCore.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+            Application.DoEvents();
             return done();
         }
 
