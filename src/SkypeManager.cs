@@ -29,6 +29,13 @@ namespace MEdiaSpaceCore
 		#endregion Public event handlers
 		
 		#region Public interface
+		public SkypeManager()
+		{
+			skype.CallStatus += new CallStatusEventHandler(skype_CallStatus);
+			skype.UserStatus += new UserStatusEventHandler(skype_UserStatus);
+			isavailable = ConnectClient();
+		} // end SkypeManager()
+
 		public string CurrentUsername
 		{
 			get 
