@@ -271,13 +271,12 @@ namespace MEdiaSpaceCore
 					switch(_encoding)
 					{
 						case Protocol.Raw:
-							fixed (byte* p = _imageData)
-							{
-								IntPtr ptr = (IntPtr)p;
-								_decodedImageData = 
-									new Bitmap(_width, _height, _width*BYTES_PER_PIXEL, 
-										System.Drawing.Imaging.PixelFormat.Format24bppRgb, ptr);
-							} // end fixed
+							_decodedImageData = 
+								new Bitmap(_width, _height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+							BitmapData bd = _decodedImageData.LockBits(new Rectangle(0, 0, _width, _height), 
+								ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+							Marshal.Copy(_imageData, 0, bd.Scan0, _imageData.Length);
+							_decodedImageData.UnlockBits(bd);
 							break;
 						
 						case Protocol.Jpeg:
