@@ -50,6 +50,17 @@ namespace MEdiaSpaceCore.Tests
         }
 
         [Fact]
+        public void DisposedDisplayHearsNoMore()
+        {
+            home.StateUpdated += delegate(object sender, string key) { Log("home " + key); };
+            office.StateUpdated += delegate(object sender, string key) { Log("office " + key); };
+            home.Dispose();
+            office.Setting("capturesize", "160x120");
+            Assert.True(WaitFor(delegate { return Logged("office capturesize"); }));
+            Assert.Equal(new string[] { "office capturesize" }, log.ToArray());
+        }
+
+        [Fact]
         public void ConnectWithNothingListeningFails()
         {
             TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
