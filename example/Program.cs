@@ -18,7 +18,7 @@ namespace Example
 
         protected override void OnChatNotified(object sender, SubscriptionEventArgs e)
         {
-        }
+        } // end OnChatNotified()
     }
 
     class Program
@@ -58,17 +58,17 @@ namespace Example
             office.Dispose();
             home.Dispose();
             return (frames >= 5) ? 0 : 1;
-        }
+        } // end Main()
 
         static void home_ChatUpdated(string sender, string message)
         {
             Console.WriteLine("home: chat from " + sender + ": " + message);
-        }
+        } // end home_ChatUpdated()
 
         static void homevideo_RemoteFrameReceived(object sender, Bitmap frame)
         {
             frames++;
             Console.WriteLine("home: frame " + frame.Width + "x" + frame.Height + " from the office");
-        }
+        } // end homevideo_RemoteFrameReceived()
     }
 }

@@ -52,7 +52,7 @@ namespace GT.Net
 
         public Client(ClientConfiguration configuration)
         {
-        }
+        } // end Client()
 
         // The links that are still open
         public List<ObjectChannel> Connexions { get { lock (connexions) return new List<ObjectChannel>(connexions); } }
@@ -60,7 +60,7 @@ namespace GT.Net
         public void Start()
         {
             // Links open in OpenObjectChannel()
-        }
+        } // end Start()
 
         // Throws when nothing listens at host:port
         public IObjectChannel OpenObjectChannel(string host, string port, byte channel, ChannelDeliveryRequirements cdr)
@@ -68,7 +68,7 @@ namespace GT.Net
             ObjectChannel opened = new ObjectChannel(this, new TcpClient(host, int.Parse(port)), channel);
             lock (connexions) connexions.Add(opened);
             return opened;
-        }
+        } // end OpenObjectChannel()
 
         // Receives what has arrived; a link that the far end closed is dropped
         public void Update()
@@ -79,20 +79,20 @@ namespace GT.Net
                     c.Close();
                     lock (connexions) connexions.Remove(c);
                 }
-        }
+        } // end Update()
 
         public void Stop()
         {
             foreach (ObjectChannel c in Connexions) c.Close();
             lock (connexions) connexions.Clear();
-        }
+        } // end Stop()
 
         public void Dispose() { Stop(); }
 
         internal void RaiseError(SummaryErrorCode code)
         {
             if (ErrorEvent != null) ErrorEvent(new ErrorSummary(code));
-        }
+        } // end RaiseError()
     }
 
     public class ObjectChannel : IObjectChannel
@@ -109,7 +109,7 @@ namespace GT.Net
             this.tcp = tcp;
             this.channel = channel;
             stream = tcp.GetStream();
-        }
+        } // end ObjectChannel()
 
         public void Send(object obj) { Send(obj, null); }
 
@@ -127,12 +127,12 @@ namespace GT.Net
             {
                 client.RaiseError(SummaryErrorCode.MessagesCannotBeSent);
             }
-        }
+        } // end Send()
 
         public object DequeueMessage(int index)
         {
             lock (received) return (received.Count > 0) ? received.Dequeue() : null;
-        }
+        } // end DequeueMessage()
 
         internal bool Receive()
         {
@@ -151,7 +151,7 @@ namespace GT.Net
             {
                 return false;
             }
-        }
+        } // end Receive()
 
         internal void Close() { tcp.Close(); }
     }
@@ -165,6 +165,6 @@ namespace GT.Net.Utils
         public static PingBasedDisconnector Install(Client client, TimeSpan timeout)
         {
             return new PingBasedDisconnector();
-        }
+        } // end Install()
     }
 }

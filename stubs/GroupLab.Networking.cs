@@ -33,7 +33,7 @@ namespace GroupLab.Networking
             this.value = value;
             this.previousvalue = previousvalue;
             this.sender = sender;
-        }
+        } // end SubscriptionEventArgs()
 
         public string Path { get { return path; } }
         public SubscriptionNotification Reason { get { return reason; } }
@@ -76,18 +76,18 @@ namespace GroupLab.Networking
             Thread listener = new Thread(new ParameterizedThreadStart(Listen));
             listener.IsBackground = true;
             listener.Start(stream);
-        }
+        } // end Open()
 
         public void Close()
         {
             status = ConnectionStatus.Disconnected;
             if (tcp != null) tcp.Close();
-        }
+        } // end Close()
 
         public bool Contains(string key)
         {
             lock (local) return local.ContainsKey(key);
-        }
+        } // end Contains()
 
         public object this[string key]
         {
@@ -109,7 +109,7 @@ namespace GroupLab.Networking
         {
             lock (local) local.Remove(key);
             Tell(new object[] { key, null, true, id });
-        }
+        } // end Remove()
 
         internal void Attach(Subscription s) { lock (subscriptions) subscriptions.Add(s); }
         internal void Detach(Subscription s) { lock (subscriptions) subscriptions.Remove(s); }
@@ -127,7 +127,7 @@ namespace GroupLab.Networking
             catch (ObjectDisposedException)
             {
             }
-        }
+        } // end Tell()
 
         private void Listen(object link)
         {
@@ -159,7 +159,7 @@ namespace GroupLab.Networking
                 status = ConnectionStatus.Disconnected;
                 if (Disconnected != null) Disconnected(this, new DisconnectedEventArgs());
             }
-        }
+        } // end Listen()
     }
 
     public class Subscription : Component, ISupportInitialize
@@ -192,11 +192,11 @@ namespace GroupLab.Networking
             string last = pattern.Substring(cut);
             if (last != "*" && last != "&") return path == pattern;
             return path.Length > cut && path.StartsWith(pattern.Substring(0, cut)) && path.IndexOf('/', cut) < 0;
-        }
+        } // end Matches()
 
         internal void Notify(SubscriptionEventArgs e)
         {
             if (Notified != null) Notified(this, e);
-        }
+        } // end Notify()
     }
 }

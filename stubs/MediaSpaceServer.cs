@@ -23,7 +23,7 @@ namespace MediaSpaceServer
             new DictionaryServer(SD_PORT);
             Console.WriteLine("Media space server stand-in: objects on port " + port + ", shared dictionary on port " + SD_PORT);
             Thread.Sleep(Timeout.Infinite);
-        }
+        } // end Main()
     }
 
     // Accepts clients on a port of this machine's loopback and reads their frames
@@ -39,7 +39,7 @@ namespace MediaSpaceServer
             Thread accepter = new Thread(new ThreadStart(Accept));
             accepter.IsBackground = true;
             accepter.Start();
-        }
+        } // end Host()
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
@@ -47,12 +47,12 @@ namespace MediaSpaceServer
         {
             listener.Stop();
             lock (clients) foreach (Stream s in clients) s.Close();
-        }
+        } // end Stop()
 
         protected virtual void Welcome(Stream client)
         {
             lock (clients) clients.Add(client);
-        }
+        } // end Welcome()
 
         protected abstract void Received(Stream from, byte channel, byte[] data);
 
@@ -66,7 +66,7 @@ namespace MediaSpaceServer
             {
                 to.Close();
             }
-        }
+        } // end Send()
 
         private void Accept()
         {
@@ -83,7 +83,7 @@ namespace MediaSpaceServer
             {
                 // Stopped
             }
-        }
+        } // end Accept()
 
         private void Serve(object client)
         {
@@ -103,7 +103,7 @@ namespace MediaSpaceServer
             }
             lock (clients) clients.Remove(stream);
             stream.Close();
-        }
+        } // end Serve()
     }
 
     // Relays every object to every other client, never back to its sender
@@ -116,7 +116,7 @@ namespace MediaSpaceServer
             lock (clients)
                 foreach (Stream s in clients.ToArray())
                     if (s != from) Send(s, channel, data);
-        }
+        } // end Received()
     }
 
     // Holds the shared dictionary and tells every client of each change
@@ -134,7 +134,7 @@ namespace MediaSpaceServer
                 Wire.Write(client, 0, Wire.Pack(new object[] { ++lastid, new Dictionary<string, object>(store) }));
                 base.Welcome(client);
             }
-        }
+        } // end Welcome()
 
         // A change is { key, value, removed, sender }
         protected override void Received(Stream from, byte channel, byte[] data)
@@ -161,6 +161,6 @@ namespace MediaSpaceServer
                     foreach (Stream s in clients.ToArray())
                         Send(s, 0, note);
             }
-        }
+        } // end Received()
     }
 }

@@ -49,7 +49,7 @@ namespace SKYPE4COMLib
         {
             status = newstatus;
             skype.RaiseCallStatus(this, newstatus);
-        }
+        } // end SetStatus()
     }
 
     public interface Skype
@@ -89,20 +89,20 @@ namespace SKYPE4COMLib
             if (!client.IsRunning) throw new COMException("The Skype client is not running.");
             attachmentstatus = TAttachmentStatus.apiAttachSuccess;
             lock (attached) attached.Add(this);
-        }
+        } // end Attach()
 
         public void ChangeUserStatus(TUserStatus status)
         {
             userstatus = status;
             if (UserStatus != null) UserStatus(status);
-        }
+        } // end ChangeUserStatus()
 
         public Call PlaceCall(string target, string target2, string target3, string target4)
         {
             Call call = new Call(this);
             call.SetStatus(TCallStatus.clsInProgress);
             return call;
-        }
+        } // end PlaceCall()
 
         // Rings a call in to every attached client
         public static void RingIn()
@@ -110,11 +110,11 @@ namespace SKYPE4COMLib
             List<SkypeClass> ringing;
             lock (attached) ringing = new List<SkypeClass>(attached);
             foreach (SkypeClass skype in ringing) new Call(skype).SetStatus(TCallStatus.clsRinging);
-        }
+        } // end RingIn()
 
         internal void RaiseCallStatus(Call call, TCallStatus status)
         {
             if (CallStatus != null) CallStatus(call, status);
-        }
+        } // end RaiseCallStatus()
     }
 }

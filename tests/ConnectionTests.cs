@@ -16,7 +16,7 @@ namespace MEdiaSpaceCore.Tests
         {
             display.Disconnected += delegate(bool expected) { disconnected.Add(expected); };
             display.ConnectionLost += delegate { lost++; };
-        }
+        } // end Watch()
 
         [Fact]
         public void ConnectThenDisconnectAsExpected()
@@ -33,7 +33,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.False(display.IsConnected);
             Assert.Equal(new bool[] { true }, disconnected.ToArray());
             Assert.Equal(0, lost);
-        }
+        } // end ConnectThenDisconnectAsExpected()
 
         [Fact]
         public void ServerGoneRaisesConnectionLost()
@@ -47,7 +47,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.True(WaitFor(delegate { return lost > 0; }));
             Assert.False(display.IsConnected);
             Assert.Equal(new bool[] { false }, disconnected.ToArray());
-        }
+        } // end ServerGoneRaisesConnectionLost()
 
         [Fact]
         public void DisposedDisplayHearsNoMore()
@@ -58,7 +58,7 @@ namespace MEdiaSpaceCore.Tests
             office.Setting("capturesize", "160x120");
             Assert.True(WaitFor(delegate { return Logged("office capturesize"); }));
             Assert.Equal(new string[] { "office capturesize" }, log.ToArray());
-        }
+        } // end DisposedDisplayHearsNoMore()
 
         [Fact]
         public void ConnectWithNothingListeningFails()
@@ -71,6 +71,6 @@ namespace MEdiaSpaceCore.Tests
             TestDisplay display = new TestDisplay(synchroot, true);
             Assert.False(display.Connect("127.0.0.1", port));
             Assert.False(display.IsConnected);
-        }
+        } // end ConnectWithNothingListeningFails()
     }
 }

@@ -46,14 +46,14 @@ namespace MEdiaSpaceCore.Tests
             IntPtr handle = synchroot.Handle;
             office = Connected(true);
             home = Connected(false);
-        }
+        } // end Displays()
 
         protected TestDisplay Connected(bool isoffice)
         {
             TestDisplay display = new TestDisplay(synchroot, isoffice);
             Assert.True(display.Connect("127.0.0.1", relay.Port));
             return display;
-        }
+        } // end Connected()
 
         // Pumps the synch root's messages until done, within a bound, and once more after
         public static bool WaitFor(Func<bool> done)
@@ -65,7 +65,7 @@ namespace MEdiaSpaceCore.Tests
             }
             Application.DoEvents();
             return done();
-        }
+        } // end WaitFor()
 
         public virtual void Dispose()
         {
@@ -73,6 +73,6 @@ namespace MEdiaSpaceCore.Tests
             home.Disconnect(true);
             office.Dispose();
             home.Dispose();
-        }
+        } // end Dispose()
     }
 }

@@ -13,7 +13,7 @@ namespace MEdiaSpaceCore.Tests
             office.Setting("peekduration", 12);
             Assert.True(WaitFor(delegate { return Logged("office peekduration") && Logged("home peekduration"); }));
             Assert.Equal(12, home.Setting("peekduration"));
-        }
+        } // end SettingRaisesStateUpdatedOnBothDisplays()
 
         [Fact]
         public void ChatLineReachesTheOtherDisplayOnceNotForItsAttribute()
@@ -24,7 +24,7 @@ namespace MEdiaSpaceCore.Tests
             office.SendChatMessage("still there?");
             Assert.True(WaitFor(delegate { return log.Count == 2; }));
             Assert.Equal(new string[] { "Office: hello home", "Office: still there?" }, log.ToArray());
-        }
+        } // end ChatLineReachesTheOtherDisplayOnceNotForItsAttribute()
 
         [Fact]
         public void SkypeUserNamesAndTheirRemoval()
@@ -36,7 +36,7 @@ namespace MEdiaSpaceCore.Tests
             office.Dictionary.Remove("/skype/home");
             Assert.True(WaitFor(delegate { return log.Count == 3; }));
             Assert.Equal(new string[] { "office ann.office", "home bob.home", "home " }, log.ToArray());
-        }
+        } // end SkypeUserNamesAndTheirRemoval()
 
         [Fact]
         public void PhoneLockRefusesASecondUserUntilUnlocked()
@@ -50,7 +50,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.True(WaitFor(delegate { return Logged("ann False"); }));
             Assert.True(home.LockPhone("bob", true));
             Assert.True(home.LockPhone("bob", false));
-        }
+        } // end PhoneLockRefusesASecondUserUntilUnlocked()
 
         [Fact]
         public void FileTransferIsRequestedOfTheOtherDisplayOnly()
@@ -64,7 +64,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.True(WaitFor(delegate { return (-2).Equals(office.Dictionary["/filetransfer/notes.txt/receiverack"]); }));
             Assert.Equal("no room", office.Dictionary["/filetransfer/notes.txt/error"]);
             Assert.Equal(new string[] { "home /filetransfer/notes.txt" }, log.ToArray());
-        }
+        } // end FileTransferIsRequestedOfTheOtherDisplayOnly()
 
         [Fact]
         public void DoorAvailabilityTriggerAndStatus()
@@ -78,7 +78,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.True(WaitFor(delegate { return log.Count == 3; }));
             Assert.Equal(new string[] { "available True", "triggered", "status False" }, log.ToArray());
             Assert.Equal(false, home.DoorStatus);
-        }
+        } // end DoorAvailabilityTriggerAndStatus()
 
         [Fact]
         public void MotionTrigger()
@@ -87,7 +87,7 @@ namespace MEdiaSpaceCore.Tests
             office.MotionTrigger(true);
             Assert.True(WaitFor(delegate { return Logged("motion True"); }));
             Assert.True(home.IsMotionTriggered);
-        }
+        } // end MotionTrigger()
 
         [Fact]
         public void DoorbellsRingOnTheOtherDisplayAndTheirKeysAreGone()
@@ -98,7 +98,7 @@ namespace MEdiaSpaceCore.Tests
             home.RingHomeDoorbell();
             Assert.True(WaitFor(delegate { return Logged("office bell") && Logged("home bell"); }));
             Assert.True(WaitFor(delegate { return !office.Dictionary.Contains("/phidgets/officedoorbell") && !office.Dictionary.Contains("/phidgets/homedoorbell"); }));
-        }
+        } // end DoorbellsRingOnTheOtherDisplayAndTheirKeysAreGone()
 
         [Fact]
         public void PeekStartsAndStops()
@@ -110,6 +110,6 @@ namespace MEdiaSpaceCore.Tests
             office.TriggerPeek(false);
             Assert.True(WaitFor(delegate { return Logged("stopped"); }));
             Assert.Equal(new string[] { "started", "stopped" }, log.ToArray());
-        }
+        } // end PeekStartsAndStops()
     }
 }

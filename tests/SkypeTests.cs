@@ -43,6 +43,6 @@ namespace MEdiaSpaceCore.Tests
             skype.Dispose();
             Assert.Null(skype.CurrentUsername);
             Assert.False(skype.IsTalking);
-        }
+        } // end CallsArePlacedStoppedAndAnswered()
     }
 }

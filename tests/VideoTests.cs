@@ -22,14 +22,14 @@ namespace MEdiaSpaceCore.Tests
                 lock (log) { sentafter.Add(officeframes); transmitted.Add(frame.GetPixel(159, 119)); }
             };
             office.VideoPacketSent += delegate(object packet) { sent++; };
-        }
+        } // end VideoTests()
 
         private void StartHomeVideo()
         {
             homevideo = new VideoManager(home, new Size(160, 120), 20.0f, 50);
             homevideo.LocalFrameReceived += delegate(object sender, Bitmap frame) { homeframes++; };
             homevideo.RemoteFrameReceived += delegate(object sender, Bitmap frame) { Log("home " + frame.Width + "x" + frame.Height); };
-        }
+        } // end StartHomeVideo()
 
         // The frame's size, what its bottom right corner shows, and whether the time is drawn in orange
         private static string Describe(Bitmap frame)
@@ -43,26 +43,26 @@ namespace MEdiaSpaceCore.Tests
                     if (c.R > 200 && c.G > 100 && c.B < 80) return described + " time";
                 }
             return described;
-        }
+        } // end Describe()
 
         private static Bitmap Filled(Color color)
         {
             Bitmap bitmap = new Bitmap(160, 120);
             Graphics.FromImage(bitmap).Clear(color);
             return bitmap;
-        }
+        } // end Filled()
 
         private int Count(string line)
         {
             lock (log) return log.FindAll(delegate(string l) { return l == line; }).Count;
-        }
+        } // end Count()
 
         public override void Dispose()
         {
             officevideo.StopVideo();
             if (homevideo != null) homevideo.StopVideo();
             base.Dispose();
-        }
+        } // end Dispose()
 
         [Fact]
         public void LocalVideoShowsBlindsOverlayTimeAndNewSize()
@@ -85,7 +85,7 @@ namespace MEdiaSpaceCore.Tests
             homevideo.StartVideo();
             Assert.True(WaitFor(delegate { return homeframes >= 3; }));
             Assert.Equal(stopped, officeframes);
-        }
+        } // end LocalVideoShowsBlindsOverlayTimeAndNewSize()
 
         [Theory]
         [InlineData(VideoManager.Protocol.Raw)]
@@ -109,7 +109,7 @@ namespace MEdiaSpaceCore.Tests
             int away = officeframes;
             Assert.True(WaitFor(delegate { return homeframes >= 4; }));
             Assert.Equal(away, officeframes);
-        }
+        } // end FramesReachTheOtherDisplayAtTheSameSize()
 
         [Fact]
         public void NoFrameGoesWhileAnAckIsOutstanding()
@@ -120,7 +120,7 @@ namespace MEdiaSpaceCore.Tests
             int first = officeframes;
             Assert.True(WaitFor(delegate { return officeframes >= first + 5; }));
             Assert.Equal(1, sent);
-        }
+        } // end NoFrameGoesWhileAnAckIsOutstanding()
 
         [Theory]
         [InlineData(VideoManager.Protocol.Raw, 0)]
@@ -134,7 +134,7 @@ namespace MEdiaSpaceCore.Tests
             Assert.InRange(c.R, 200 - error, 200 + error);
             Assert.InRange(c.G, 40 - error, 40 + error);
             Assert.InRange(c.B, 90 - error, 90 + error);
-        }
+        } // end VideoPacketRoundTripKeepsSizeAndColour()
 
         // Mode 1 sends a camera frame, the most changed; mode 2 the running average, which no camera frame shows
         [Theory]
@@ -163,6 +163,6 @@ namespace MEdiaSpaceCore.Tests
                 if (mode == 1) Assert.Equal(transmitted.Count, fromcamera);
                 else Assert.True(fromcamera < transmitted.Count);
             }
-        }
+        } // end TweeningSendsOnceEveryTweeningFrames()
     }
 }
