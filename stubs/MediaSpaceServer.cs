@@ -31,6 +31,7 @@ namespace MediaSpaceServer
     {
         private TcpListener listener;
         protected List<Stream> clients = new List<Stream>();
+        private bool stopped = false;
 
         protected Host(int port)
         {
@@ -46,12 +47,20 @@ namespace MediaSpaceServer
         public void Stop()
         {
             listener.Stop();
-            lock (clients) foreach (Stream s in clients) s.Close();
+            lock (clients)
+            {
+                stopped = true;
+                foreach (Stream s in clients) s.Close();
+            }
         } // end Stop()
 
         protected virtual void Welcome(Stream client)
         {
-            lock (clients) clients.Add(client);
+            lock (clients)
+            {
+                if (stopped) client.Close(); // accepted as the host stopped
+                clients.Add(client);
+            }
         } // end Welcome()
 
         protected abstract void Received(Stream from, byte channel, byte[] data);
