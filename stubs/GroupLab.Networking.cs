@@ -71,7 +71,12 @@ namespace GroupLab.Networking
             byte channel;
             object[] welcome = (object[])Wire.Unpack(Wire.Read(stream, out channel));
             id = (int)welcome[0];
-            lock (local) local = (Dictionary<string, object>)welcome[1];
+            lock (local)
+            {
+                local.Clear();
+                foreach (KeyValuePair<string, object> entry in (Dictionary<string, object>)welcome[1])
+                    local.Add(entry.Key, entry.Value);
+            }
             status = ConnectionStatus.Connected;
             Thread listener = new Thread(new ParameterizedThreadStart(Listen));
             listener.IsBackground = true;
