@@ -524,7 +524,6 @@ namespace MEdiaSpaceCore
                 if (gtclient == null || gtclient.Connexions.Count == 0)
                 {
                     Disconnect(false);
-                    if (ConnectionLost != null) synchroot.BeginInvoke(ConnectionLost, this, new EventArgs());
                     return;
                 }//if
             }//lock

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using MediaSpaceServer;
 using Xunit;
 
@@ -46,7 +47,15 @@ namespace MEdiaSpaceCore.Tests
             gone.Stop();
             Assert.True(WaitFor(delegate { return lost > 0; }));
             Assert.False(display.IsConnected);
-            Assert.Equal(new bool[] { false }, disconnected.ToArray());
+
+            // Disconnecting again waits for the lost link's update to end; then its posts are pumped
+            bool pumped = false;
+            Assert.True(display.Connect("127.0.0.1", relay.Port));
+            display.Disconnect(true);
+            synchroot.BeginInvoke(new MethodInvoker(delegate { pumped = true; }));
+            Assert.True(WaitFor(delegate { return pumped; }));
+            Assert.Equal(1, lost);
+            Assert.Equal(new bool[] { false, true }, disconnected.ToArray());
         } // end ServerGoneRaisesConnectionLost()
 
         [Fact]
