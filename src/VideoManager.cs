@@ -282,10 +282,8 @@ namespace MEdiaSpaceCore
 						case Protocol.Jpeg:
 							MemoryStream ms = new MemoryStream();
 							ms.Write(_imageData, 0, _imageData.Length);
-							_decodedImageData = new Bitmap(ms);
-							
-							ms.Close();
-							ms.Dispose();							
+							ms.Position = 0;
+							_decodedImageData = new Bitmap(ms); // the bitmap reads the stream as long as it lives
 							break;
 
 						default:
