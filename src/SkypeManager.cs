@@ -245,6 +245,10 @@ return false;
 						CallingAvailable(true);
 					break;
 
+				case TCallStatus.clsRouting:
+				case TCallStatus.clsEarlyMedia:
+					break;
+
 				default:
 					if (CallConnected != null)
 						CallConnected(false);
@@ -279,7 +283,8 @@ return false;
 		
 		public void Dispose()
 		{
-			skype = null;
+			skype.CallStatus -= new CallStatusEventHandler(skype_CallStatus);
+			skype.UserStatus -= new UserStatusEventHandler(skype_UserStatus);
 			skypecall = null;
 		} // end Dispose()
 		#endregion Cleanup

@@ -1,6 +1,6 @@
 // Stand-in for SKYPE4COMLib, the Skype client's COM library (a host program: plain). The client starts when
-// asked; Attach throws a COMException until it runs; a placed call is answered by the far end at once, and
-// SkypeClass.RingIn rings a call in (for the tests and the example).
+// asked; Attach throws a COMException until it runs; a placed call is routed, then answered by the far end at
+// once, and SkypeClass.RingIn rings a call in (for the tests and the example).
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -9,7 +9,7 @@ namespace SKYPE4COMLib
 {
     public enum TAttachmentStatus { apiAttachUnknown, apiAttachSuccess }
     public enum TUserStatus { cusOffline, cusOnline }
-    public enum TCallStatus { clsUnplaced, clsRinging, clsInProgress, clsFinished }
+    public enum TCallStatus { clsUnplaced, clsRouting, clsEarlyMedia, clsRinging, clsInProgress, clsFinished }
 
     public delegate void CallStatusEventHandler(Call call, TCallStatus status);
     public delegate void UserStatusEventHandler(TUserStatus status);
@@ -100,6 +100,7 @@ namespace SKYPE4COMLib
         public Call PlaceCall(string target, string target2, string target3, string target4)
         {
             Call call = new Call(this);
+            call.SetStatus(TCallStatus.clsRouting);
             call.SetStatus(TCallStatus.clsInProgress);
             return call;
         } // end PlaceCall()

@@ -11,7 +11,7 @@ namespace MEdiaSpaceCore.Tests
 
         private void Log(string line) { log.Add(line); }
 
-        // One test: the Skype object is static, and Dispose sets it to null
+        // One test: the Skype object is static, shared by every manager
         [Fact]
         public void CallsArePlacedStoppedAndAnswered()
         {
@@ -41,8 +41,16 @@ namespace MEdiaSpaceCore.Tests
             Assert.True(skype.IsTalking);
 
             skype.Dispose();
-            Assert.Null(skype.CurrentUsername);
             Assert.False(skype.IsTalking);
+
+            // Another manager uses the same client; the disposed one hears no more
+            log.Clear();
+            SkypeManager again = new SkypeManager();
+            again.TargetUsername = "ann.home";
+            again.StartCall();
+            Assert.True(again.IsTalking);
+            Assert.Empty(log);
+            again.Dispose();
         } // end CallsArePlacedStoppedAndAnswered()
     }
 }
