@@ -435,14 +435,14 @@ namespace MEdiaSpaceCore
 			// Only send every frame sometimes
 			if (transmitting && conn.IsConnected && tweencount == 0)
 			{
-				double expérence = (double)(DateTime.Now.Ticks - lasttransmitted)/1E7;
+				double elapsed = (double)(DateTime.Now.Ticks - lasttransmitted)/1E7;
 
-				if (ackreceived == false && expérence < 5.0)
+				if (ackreceived == false && elapsed < 5.0)
 				{
 					return;
 				} // end if
 
-				if (expérence > 0 && expérence < (1.0/transmitrate))
+				if (elapsed > 0 && elapsed < (1.0/transmitrate))
 				{
 					return;
 				} //end if
