@@ -435,7 +435,7 @@ namespace MEdiaSpaceCore
 			// Only send every frame sometimes
 			if (transmitting && conn.IsConnected && tweencount == 0)
 			{
-				double elapsed = (double)(DateTime.Now.Ticks - lasttransmitted)/1E7;
+				double elapsed = (double)(DateTime.Now.Ticks - lasttransmitted)/TimeSpan.TicksPerSecond;
 
 				if (ackreceived == false && elapsed < 5.0)
 				{
