@@ -66,13 +66,13 @@ namespace MEdiaSpaceCore
         protected object this[string key]//macro for using sd
         {
             get
-            {//: sd["settings/" + key]
+            {//: sd["/settings/" + key]
                 if (sd.Contains("/settings/" + key))
                     return sd["/settings/" + key];
                 return null;
             }
             set
-            {//: sd["settings/" + key] = value
+            {//: sd["/settings/" + key] = value
                 sd.Add("/settings/" + key, value);
             }
         } //object this[string key]

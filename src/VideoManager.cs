@@ -203,10 +203,10 @@ namespace MEdiaSpaceCore
 
 			} // end VideoPacket()
 			
-			#region Property overrides
+			#region Decoded image
 			[NonSerialized()]
 			private Bitmap _decodedImageData = null;
-			#endregion Property overrides
+			#endregion Decoded image
 			
 			#region Constructors
 			public VideoPacket(Bitmap bitmap, Protocol encoding, int compressionRatio)
@@ -252,12 +252,12 @@ namespace MEdiaSpaceCore
 			public int getWidth() 
 			{
 				return _width; 
-			} // end localWidth
+			} // end getWidth()
 			
 			public int getHeight() 
 			{
 				return _height; 
-			} // end localHeight
+			} // end getHeight()
 			
 			public long getSize()
 			{
@@ -498,7 +498,7 @@ namespace MEdiaSpaceCore
 			}
 			else
 				throw new Exception("Unknown packet received!");
-		} // end ObjectReceived()
+		} // end conn_ObjectReceived()
 
 		#endregion Private methods
 	} // end VideoManager
