@@ -199,7 +199,7 @@ namespace MEdiaSpaceCore
             gtclient = new GT.Net.Client(new MEdiaSpaceClientConfiguration());
 
             gtclient.ErrorEvent += new ErrorEventNotication(gtclient_ErrorEvent);
-            GT.Net.Utils.PingBasedDisconnector disconnector = GT.Net.Utils.PingBasedDisconnector.Install(gtclient, TimeSpan.FromSeconds(30));
+            GT.Net.Utils.PingBasedDisconnector.Install(gtclient, TimeSpan.FromSeconds(30));
             gtclient.Start();
 
             // Open the transfer channel

@@ -235,7 +235,7 @@ namespace MEdiaSpaceCore
 						break;
 					
 					case Protocol.Jpeg:
-						JPEG jpeg = new JPEG(bitmap, (long)compressionRatio);
+						JPEG jpeg = new JPEG(bitmap, compressionRatio);
 						_imageData = jpeg.GetByteArray();
 						break;
 
